@@ -1,0 +1,21 @@
+using System.ComponentModel;
+
+namespace Selmevex.Core.Component.Cad.Implementation.Formats
+{
+    public enum HoopsLOD
+    {
+        [Description("Extra Low")]
+        ExtraLow,
+
+        Low,
+
+        Medium,
+
+        High,
+
+        [Description("Extra High")]
+        ExtraHigh,
+
+        Custom,
+    }
+}
