@@ -200,7 +200,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         WindowStyle = ProcessWindowStyle.Hidden,
                         Arguments = arguments,
                         UseShellExecute = false,
-                        FileName = currentPath + "\\CoreTranslator.exe",
+                        FileName = currentPath + Path.DirectorySeparatorChar + "CoreTranslator.exe",
                     }
                 };
                 process.Start();
