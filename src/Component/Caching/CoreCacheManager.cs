@@ -1,0 +1,33 @@
+using System;
+
+namespace Selmevex.Core.Component.Caching.Interfaces.Manager
+{
+	public enum ECacheMode
+	{
+		CacheTypeNone,
+	}
+}
+
+namespace Selmevex.Core.Component.Caching.Implementation.Manager
+{
+	using Selmevex.Core.Component.Caching.Interfaces.Manager;
+	using Selmevex.Core.Framework.Utility;
+
+	// The product's cache of translated files; marshalled to the translator process
+	public class CoreCacheManager : MarshalByRefObject
+	{
+		public static CoreCacheManager Instance { get; } = new CoreCacheManager ( );
+
+		readonly ECacheMode cacheMode = ECacheMode.CacheTypeNone;
+
+		public ECacheMode GetCacheMode ( )
+			{
+			return ( this.cacheMode );
+			}
+
+		public String GetCacheLocation ( )
+			{
+			return ( ApplicationInfo.GetSelmevexCoreTempDirectoryPath ( ) + "Cache" );
+			}
+	}
+}
