@@ -235,6 +235,8 @@ namespace Selmevex.Core.Tests
 			import.ImportDefaultPartColor_3D_G = 0.2f;
 			var args = new ArgsWithOptions ( );
 			format.SetImportOptionsFromApplicationSettings ( args, import );
+			Assert.True ( format.SetNamedOptions ( args.NamedOptions ).Success );
+			Assert.Equal ( (Int32)HoopsLOD.Custom, format.GetImportOptions ( ).HoopsLevelOfDetail );
 			var back = (TestImportPreferences)format.GetApplicationSettingsFromImportOptions ( args );
 			Assert.Equal ( HoopsLOD.Custom, back.LevelOfDetail );
 			Assert.Equal ( 5000, back.ChordHeight );

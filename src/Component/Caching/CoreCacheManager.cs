@@ -18,11 +18,10 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
 	{
 		public static CoreCacheManager Instance { get; } = new CoreCacheManager ( );
 
-		readonly ECacheMode cacheMode = ECacheMode.CacheTypeNone;
-
+		// no cache is kept here: translated files are not cached
 		public ECacheMode GetCacheMode ( )
 			{
-			return ( this.cacheMode );
+			return ( ECacheMode.CacheTypeNone );
 			}
 
 		public String GetCacheLocation ( )
