@@ -276,6 +276,7 @@ namespace Selmevex.Core.Tests
 			TypeConverter converter = TypeDescriptor.GetProperties ( new TestImportPreferences ( ) ) [ "LevelOfDetail" ].Converter;
 			Assert.Equal ( "Extra Low", converter.ConvertToString ( HoopsLOD.ExtraLow ) );
 			Assert.Equal ( "Medium", converter.ConvertToString ( HoopsLOD.Medium ) );
+			Assert.Throws<ArgumentException> ( ( ) => converter.ConvertToString ( (HoopsLOD)99 ) );
 			Assert.Equal ( HoopsLOD.ExtraHigh, converter.ConvertFromString ( "Extra High" ) );
 			Assert.Equal ( HoopsLOD.Low, converter.ConvertFromString ( "Low" ) );
 			}

@@ -15,7 +15,7 @@ namespace Selmevex.Core.Tests
 		}
 
 		static readonly String FontFile = TestFiles.Write ( "font.txt", "/ a CATIA stroke font", "/ grid", "10 20",
-			"0x0041 0 0 5 10 5 -10 128 0 -8 5 6 0 ;",
+			"0x0041 0 0 5 10 5 -10 128 0 -8 5 6 0 ;", "",
 			"0x0042 0 0 0 10 ;" );
 
 		[Fact]
@@ -51,9 +51,13 @@ namespace Selmevex.Core.Tests
 		public void TextWithACharacterTheFontLacksIsNotDrawn ( )
 			{
 			var primitives = new Primitives ( );
-			Assert.False ( new CatiaFontReader ( FontFile ).TextToPolylines ( "AZ", new Vector3d ( ), new FontInfo { Height = 2 },
-				new Vector3d ( 1, 0, 0 ), new Vector3d ( 0, 1, 0 ), new Color4f ( 1, 0, 0 ), primitives ) );
+			var reader = new CatiaFontReader ( FontFile );
+			Func<String, Boolean> draw = text => reader.TextToPolylines ( text, new Vector3d ( ), new FontInfo { Height = 2 },
+				new Vector3d ( 1, 0, 0 ), new Vector3d ( 0, 1, 0 ), new Color4f ( 1, 0, 0 ), primitives );
+			Assert.False ( draw ( "AZ" ) );
 			Assert.Empty ( primitives.Vertices );
+			Assert.True ( draw ( "B" ) );
+			Assert.Equal ( 2, primitives.Vertices.Count );
 			}
 	}
 }

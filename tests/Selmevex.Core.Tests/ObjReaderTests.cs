@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Selmevex.Core.Component.Cad.Implementation.Formats;
@@ -46,6 +47,20 @@ namespace Selmevex.Core.Tests
 			}
 
 		[Fact]
+		public void ReadsNormalsTexturesSlashedFacesVerticesBetweenFacesAndAMaterialBeforeTheGroups ( )
+			{
+			String path = TestFiles.Write ( "n.obj", "mtllib n.mtl", "usemtl blue", "v 0 0 0", "v 1 0 0", "v 1 1 0", "vn 0 0 1", "vt 0 0",
+				"g n", "usemtl Color:9:9:9:255", "f 1/1/1 2/1/1 3/1/1", "v 2 0 0", "f 2//1 4//1 3//1" );
+			File.WriteAllLines ( Path.Combine ( Path.GetDirectoryName ( path ), "n.mtl" ), new [ ] { "newmtl blue", "Kd 0 0 1" } );
+			IOutputArgs result;
+			ICadDocument document = TestFiles.ReadObj ( path, new ObjFormatOptions { objFileUnitsToMeters = 1 }, out result );
+			Assert.True ( result.Success, result.ErrorMessage );
+			IPartMesh mesh = TestFiles.Part ( document, "n" ).Mesh;
+			Assert.Equal ( 2, TriangleCount ( mesh ) );
+			Assert.Equal ( new [ ] { 0f, 1, 1, 1, 2, 1 }, TrianglePositions ( mesh ).Select ( p => p.x ) );
+			}
+
+		[Fact]
 		public void FailsOnAMissingFileAndOnAnUnknownMaterial ( )
 			{
 			IOutputArgs result;
@@ -76,7 +91,10 @@ namespace Selmevex.Core.Tests
 			ICadDocument document = TestFiles.ReadObj ( TestFiles.Write ( "cube.obj", TestFiles.Cube ( ) ), new ObjFormatOptions { objFileUnitsToMeters = 1 }, out result );
 			IPartMesh mesh = TestFiles.Part ( document, "cube" ).Mesh;
 			String written = TestFiles.Write ( "written.obj" );
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo ( "de-DE" );
 			ObjReader.WriteGroupToFile ( written, (PartMesh)mesh, new ObjGroup { name = "copy", color = new Color4f ( 0, 1, 0 ) } );
+			CultureInfo.CurrentCulture = culture;
 
 			Boolean isRentero;
 			ObjReader.IsRenteroObjFile ( written, out isRentero );

@@ -59,7 +59,7 @@ namespace Selmevex.Core.Framework.Preferences
 			{
 			if ( destinationType == typeof ( String ) && value != null && value.GetType ( ) == this.EnumType )
 				{
-				DescriptionAttribute description = this.EnumType.GetField ( value.ToString ( ) ).GetCustomAttribute<DescriptionAttribute> ( );
+				DescriptionAttribute description = this.EnumType.GetField ( value.ToString ( ) )?.GetCustomAttribute<DescriptionAttribute> ( );
 				if ( description != null )
 					return ( description.Description );
 				}

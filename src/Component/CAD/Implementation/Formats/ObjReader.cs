@@ -223,7 +223,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 foreach (var position in originalPartMesh.PositionList)
                 {
-                    readLine = "v " + (position.x * 39.37007874015748).ToString("F6") + " " + (position.y * 39.37007874015748).ToString("F6") + " " + (position.z * 39.37007874015748).ToString("F6");    // convert meters to inches
+                    readLine = "v " + (position.x * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture) + " " + (position.y * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture) + " " + (position.z * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture);    // convert meters to inches
                     bytesToWrite = Encoding.UTF8.GetBytes(readLine + "\n");
                     fileStream.Write(bytesToWrite, 0, bytesToWrite.Length);
                 }
@@ -436,7 +436,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         private void ReadData(string readLine)
         {
-            if (readLine.StartsWith("v", StringComparison.InvariantCulture))
+            if (readLine.StartsWith("v ", StringComparison.InvariantCulture) || readLine.StartsWith("v\t", StringComparison.InvariantCulture))
             {
                 if (this.isPendingPartMesh && this.currentGroup != null)
                 {
@@ -508,7 +508,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             var indicesList = new List<int>(3);
             foreach (var facePart in faceParts)
             {
-                indicesList.Add(Convert.ToInt32(facePart, CultureInfo.InvariantCulture) - 1);
+                indicesList.Add(Convert.ToInt32(facePart.Split('/')[0], CultureInfo.InvariantCulture) - 1);
             }
 
             var triangleList = ObjReader.FanToTriangles(indicesList);
@@ -598,16 +598,17 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 face.HasColorAttribute = true;
                 face.Color = new Color4f(group.color.R, group.color.G, group.color.B, group.color.A);
                 group.mesh.AddFace(face);
-                this.isPendingPartMesh = true;
 			}
 
+            this.isPendingPartMesh = true;
             this.faceVertList.Add(vertIndices);
 		}
 
         private void BuildPendingPartMeshFromFaceVerts(ObjGroup group)
         {
             int minVertIndex = this.FindSmallestFaceVert();
-            int vertIndexOffset = 0;
+            int positionOffset = group.mesh.PositionList.Count;
+            int vertIndexOffset = group.mesh.Vertex2PositionMap.Count;
             foreach (var vertIndices in this.faceVertList)
             {
                 TriStrip triStrip = new TriStrip();
@@ -615,7 +616,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 Coords3f normal = this.FindNormal(vertIndices);
                 foreach (int ind in vertIndices)
                 {
-					int index = ind - minVertIndex;
+					int index = ind - minVertIndex + positionOffset;
 					while (index >= group.mesh.PositionList.Count)
 					{
                         group.mesh.PositionList.Add(new Coords3f());
@@ -659,7 +660,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             string colorString = readLine.Substring(7);
             if (this.materialDictionary.ContainsKey(colorString))
             {
-                currentGroup.color = this.materialDictionary[colorString].diffuseColor;
+                if (currentGroup != null)
+                {
+                    currentGroup.color = this.materialDictionary[colorString].diffuseColor;
+                }
                 return;
             }
             else if (colorString.StartsWith("Color:", StringComparison.InvariantCulture))

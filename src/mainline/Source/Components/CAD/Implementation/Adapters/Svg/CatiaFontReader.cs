@@ -37,6 +37,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			matrix.SetTranslate(textPosition);
 			matrix.SetRotations(xVector, yVector);
 
+			success = true;
 			var polys = GetStrokeDataForString(text, fontInfo, lineColor, matrix);
 
 			if (success)
@@ -151,6 +152,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 		void ReadData(string readLine)
 		{
+			if (string.IsNullOrWhiteSpace(readLine)) return;
+
 			//if this is a new current entity
 			if (unfinishedEntity == false)
 				ReadNewCurrentEntity(readLine);
