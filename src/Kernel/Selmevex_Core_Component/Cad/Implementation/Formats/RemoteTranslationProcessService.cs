@@ -167,7 +167,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 //Initilize the communication channel between two processes. 
                 var properties = new Hashtable();
-                properties["exclusiveAddressUse"] = false;
+                properties["exclusiveAddressUse"] = true;
+                properties["authorizedGroup"] = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
                 properties["portName"] = "RemoteTranslationService_" + Process.GetCurrentProcess().Id.ToString();
                 ipcChannel = new IpcChannel(properties, clientSinkProvider, serverSinkProvider);
 
@@ -265,7 +266,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 //Initilize the communication channel between two processes. 
                 var properties = new Hashtable();
                 properties["portName"] = "RemoteTranslationService_" + Process.GetCurrentProcess().Id.ToString();
-                properties["exclusiveAddressUse"] = false;
+                properties["exclusiveAddressUse"] = true;
+                properties["authorizedGroup"] = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
                 ipcChannel = new IpcChannel(properties, clientSinkProvider, serverSinkProvider);
 
                 // Note false for security (i.e. no need to check incoming request formatter).
