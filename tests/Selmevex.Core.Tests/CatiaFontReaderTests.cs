@@ -16,7 +16,7 @@ namespace Selmevex.Core.Tests
 
 		static readonly String FontFile = TestFiles.Write ( "font.txt", "/ a CATIA stroke font", "/ grid", "10 20",
 			"0x0041 0 0 5 10 5 -10 128 0 -8 5 6 0 ;", "",
-			"0x0042 0 0 0 10 ;" );
+			"0x0042 0 0", "0 10 ;" );
 
 		[Fact]
 		public void DrawsTextAsPolylinesPlacedByTheGridHeightIndexPositionAndAxes ( )

@@ -171,7 +171,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 		void ReadUnfinishedCurrentEntity(string readLine)
 		{
-			currentData += readLine;
+			currentData += " " + readLine;
 		}
 
 		void ReadNewCurrentEntity(string readLine)
