@@ -255,7 +255,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				}
 			
 			if ( optionSettings [ "ChordHeight" ] != null )
-				this.GetImportOptions().MeshChordHeightRatio = (double)(float)optionSettings [ "ChordHeight" ];
+				this.GetImportOptions().MeshChordHeightRatio = (float)optionSettings [ "ChordHeight" ];
 
 			if ( optionSettings [ "AngleTolerance" ] != null )
 				{
@@ -282,13 +282,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 					Object value = optionSettings [ "LevelOfDetail" ];
 					if ( value is HoopsLOD )
                         {
-                        HoopsLOD temp = (HoopsLOD)value;
+                        lod = (HoopsLOD)value;
                         success = true;
-                        lod = temp;
                         }
                     }
 
-                this.GetImportOptions().HoopsLevelOfDetail = success ? (int)lod : 5;
+                this.GetImportOptions().HoopsLevelOfDetail = success ? (int)lod : (int)HoopsLOD.Custom;
                 }
 
 			if ( optionSettings [ "PMIRepair" ] != null )
@@ -381,8 +380,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 		public IOutputArgs WriteDocument ( String inFileName, ICadDocument cadDocument, Int32 exportActionId, ProgressTracker progressTracker )
 			{
-			String tempstring  =  String.Empty;
-			return ( WriteDocument ( inFileName, cadDocument, exportActionId, progressTracker, out tempstring ) );
+			return ( WriteDocument ( inFileName, cadDocument, exportActionId, progressTracker, out _ ) );
 			}
 
 		public virtual IOutputArgs WriteDocument ( String fileName, ICadDocument cadDocument, Int32 exportActionId, ProgressTracker progressTracker, out String documentId )
@@ -456,7 +454,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             Boolean catiaNonUgsFormat	=  (inFormatType == EInteropFormats.Catia && inFilePath.EndsWith(".cgr", StringComparison.OrdinalIgnoreCase) == false);
 			Boolean stepFormat			=  (inFormatType == EInteropFormats.StepAff);
 
-			CPrcModel prcModel = catiaNonUgsFormat ? (CPrcModel) new CatiaPrcModel ( ) : stepFormat ? new STEPPrcModel ( ) : new CPrcModel();
+			CPrcModel prcModel = catiaNonUgsFormat ? new CatiaPrcModel ( ) : stepFormat ? new STEPPrcModel ( ) : new CPrcModel();
 			Int32 initOK = prcModel.StartUp ( );
 
 			if ( initOK != 0 )
