@@ -275,7 +275,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 RemotingServices.Marshal((MarshalByRefObject)inDocument, @"ExportCadDocument.rem");
                 RemotingServices.Marshal(this, @"ExportService.rem");
-                RemotingServices.Marshal((MarshalByRefObject)CoreCacheManager.Instance, @"ExportCacheManager.rem");
+                RemotingServices.Marshal(CoreCacheManager.Instance, @"ExportCacheManager.rem");
                 RemotingServices.Marshal(progressTracker, @"ExportProgressTracker.rem");
 
                 //Created a single sponsor for two and many more objects as needed.
@@ -284,7 +284,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 exportServiceLease.Register(objectSponsor);
                 exportCadDocumentLease = (ILease)RemotingServices.GetLifetimeService((MarshalByRefObject)inDocument);
                 exportCadDocumentLease.Register(objectSponsor);
-                cacheManagerLease = (ILease)RemotingServices.GetLifetimeService((MarshalByRefObject)CoreCacheManager.Instance);
+                cacheManagerLease = (ILease)RemotingServices.GetLifetimeService(CoreCacheManager.Instance);
                 cacheManagerLease.Register(objectSponsor);
                 trackerLease = (ILease)RemotingServices.GetLifetimeService(progressTracker);
                 trackerLease.Register(objectSponsor);
@@ -341,7 +341,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 RemotingServices.Disconnect((MarshalByRefObject)inDocument);
                 result = this.GetTranslationResult();
                 RemotingServices.Disconnect(this);
-                RemotingServices.Disconnect((MarshalByRefObject)CoreCacheManager.Instance);
+                RemotingServices.Disconnect(CoreCacheManager.Instance);
                 RemotingServices.Disconnect(progressTracker);
                 if (ipcChannel != null)
                 {
