@@ -70,13 +70,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			}
 
 			var charData = entityDict[charCode].data;
-			var heightScale = (float)((float)fontInfo.Height / (float)yGrid);
+			var heightScale = (float)fontInfo.Height / yGrid;
 
 			string[] decomposedData = charData.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			var indexList = new List<int>();
 			int startX = 0;
 			int startY = 0;
-			int charToMoveX = ((int)xIndex) * xGrid;
+			int charToMoveX = xIndex * xGrid;
 
 			for (int i = 0; i < decomposedData.Length; i += 2)
 			{
@@ -105,7 +105,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 							startY += y;
 						}
 						float hScaleX = (charToMoveX + startX) * heightScale;
-						float hScaleY = (float)((float)startY * heightScale);
+						float hScaleY = startY * heightScale;
 
 						var point = new Vector3d(hScaleX, hScaleY, 0);
 						var transformedPoint = matrix.TransformPosition(point);
@@ -118,9 +118,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			primitives.AddVertexIndexList(polyGroup, indexList);
 		}
 
-		void ReadFile(string stepFileName)
+		void ReadFile(string fontFileName)
 		{
-			using (StreamReader sr = File.OpenText(stepFileName))
+			using (StreamReader sr = File.OpenText(fontFileName))
 			{
 				string currentLine;
 				do
