@@ -217,32 +217,32 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             FileStream fileStream = File.Open(filePath, FileMode.Create);
             if (fileStream != null)
             {
-                string readLine = "# Rentero Proprietary Data | IVT OBJ Version 1.0";
-                byte[] bytesToWrite = Encoding.UTF8.GetBytes(readLine + "\n");
+                string lineToWrite = "# Rentero Proprietary Data | IVT OBJ Version 1.0";
+                byte[] bytesToWrite = Encoding.UTF8.GetBytes(lineToWrite + "\n");
                 fileStream.Write(bytesToWrite, 0, bytesToWrite.Length);
 
                 foreach (var position in originalPartMesh.PositionList)
                 {
-                    readLine = "v " + (position.x * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture) + " " + (position.y * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture) + " " + (position.z * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture);    // convert meters to inches
-                    bytesToWrite = Encoding.UTF8.GetBytes(readLine + "\n");
+                    lineToWrite = "v " + (position.x * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture) + " " + (position.y * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture) + " " + (position.z * 39.37007874015748).ToString("F6", CultureInfo.InvariantCulture);    // convert meters to inches
+                    bytesToWrite = Encoding.UTF8.GetBytes(lineToWrite + "\n");
                     fileStream.Write(bytesToWrite, 0, bytesToWrite.Length);
                 }
 
-                readLine = "";
-                bytesToWrite = Encoding.UTF8.GetBytes(readLine + "\n");
+                lineToWrite = "";
+                bytesToWrite = Encoding.UTF8.GetBytes(lineToWrite + "\n");
                 fileStream.Write(bytesToWrite, 0, bytesToWrite.Length);
-                readLine = "g " + group.name;
-                bytesToWrite = Encoding.UTF8.GetBytes(readLine + "\n");
+                lineToWrite = "g " + group.name;
+                bytesToWrite = Encoding.UTF8.GetBytes(lineToWrite + "\n");
                 fileStream.Write(bytesToWrite, 0, bytesToWrite.Length);
-                readLine = "usemtl " + "Color:" +
+                lineToWrite = "usemtl " + "Color:" +
                     ((uint)(group.color.R * 255)).ToString() + ":" +
                     ((uint)(group.color.G * 255)).ToString() + ":" +
                     ((uint)(group.color.B * 255)).ToString() + ":" +
                     ((uint)(group.color.A * 255)).ToString();
-                bytesToWrite = Encoding.UTF8.GetBytes(readLine + "\n");
+                bytesToWrite = Encoding.UTF8.GetBytes(lineToWrite + "\n");
                 fileStream.Write(bytesToWrite, 0, bytesToWrite.Length);
-                readLine = "";
-                bytesToWrite = Encoding.UTF8.GetBytes(readLine + "\n");
+                lineToWrite = "";
+                bytesToWrite = Encoding.UTF8.GetBytes(lineToWrite + "\n");
                 fileStream.Write(bytesToWrite, 0, bytesToWrite.Length);
 
                 // resort it to create the faces
@@ -257,20 +257,20 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             int v3 = triStrip.vertexList[i];
                             if (i % 2 == 1)
                             {
-                                readLine = "f " +
+                                lineToWrite = "f " +
                                     (originalPartMesh.Vertex2PositionMap[v1] + 1).ToString() + " " +
                                     (originalPartMesh.Vertex2PositionMap[v3] + 1).ToString() + " " +
                                     (originalPartMesh.Vertex2PositionMap[v2] + 1).ToString();
                             }
                             else
                             {
-                                readLine = "f " +
+                                lineToWrite = "f " +
                                     (originalPartMesh.Vertex2PositionMap[v1] + 1).ToString() + " " +
                                     (originalPartMesh.Vertex2PositionMap[v2] + 1).ToString() + " " +
                                     (originalPartMesh.Vertex2PositionMap[v3] + 1).ToString();
                             }
 
-                            bytesToWrite = Encoding.UTF8.GetBytes(readLine + "\n");
+                            bytesToWrite = Encoding.UTF8.GetBytes(lineToWrite + "\n");
                             fileStream.Write(bytesToWrite, 0, bytesToWrite.Length);
 
                             v1 += 1;
@@ -355,7 +355,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             " -- disabled Body Healing option for this group: " + groupI.ToString() + 
                             " group/part name: " + group.name);
 
-                        FaceMesh fmesh = new FaceMesh(originalPartMesh, (double)this.objOptions.faceBreakAngleInDegrees);
+                        FaceMesh fmesh = new FaceMesh(originalPartMesh, this.objOptions.faceBreakAngleInDegrees);
                         group.mesh = fmesh.BuildFaceMesh();
                         group.mesh = ObjReader.ShareFaceNormals(group.mesh);
 
@@ -368,7 +368,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
                 else if (this.objOptions.faceBreakAngleInDegrees > 0.0)
                 {
-                    FaceMesh fmesh = new FaceMesh(group.mesh, (double)this.objOptions.faceBreakAngleInDegrees);
+                    FaceMesh fmesh = new FaceMesh(group.mesh, this.objOptions.faceBreakAngleInDegrees);
                     group.mesh = fmesh.BuildFaceMesh();
                     group.mesh = ObjReader.ShareFaceNormals(group.mesh);
                 }
@@ -621,8 +621,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 					{
                         group.mesh.PositionList.Add(new Coords3f());
 					}
-                    Coords3f positionCoords3f = this.vertexList[ind];
-                    group.mesh.PositionList[index] = positionCoords3f;
+                    group.mesh.PositionList[index] = this.vertexList[ind];
                     group.mesh.Vertex2PositionMap.Add(index);
 
                     triStrip.vertexList.Add(vertIndexOffset);
